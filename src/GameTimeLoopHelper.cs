@@ -5,13 +5,14 @@ namespace Undying
     public static class GameTimeLoopHelper
     {
         /// <summary>
-        /// Runs when Unity registers subsystems, so sixty-tick waiters queued earlier are dropped
-        /// before play starts.
+        /// Runs when Unity registers subsystems, so tick and sixty-tick waiters queued earlier are
+        /// dropped before play starts.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         public static void Reload()
         {
             _sixTyTicksRunner.Clear();
+            _ticksRunner.Clear();
         }
 
         public static void AddAction(GameTimeLoopTiming timing, IGameTimeLoopItem action)

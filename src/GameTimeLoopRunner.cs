@@ -11,6 +11,13 @@ namespace Undying
     {
         public void Run(uint ticks)
         {
+            // Items queued since the last Run become this Run's batch; those added by the callbacks
+            // below stay queued for the next Run.
+            while (waitQueue.Count > 0)
+            {
+                loopItems.Add(waitQueue.Dequeue());
+            }
+            
             // Every item runs exactly once here; the return value of MoveNext is ignored and the
             // list is emptied afterwards, so an item wanting another update must add itself again.
             foreach (var loopItem in loopItems)
@@ -21,14 +28,7 @@ namespace Undying
                 }
                 loopItem.MoveNext(ticks);
             }
-            
-            // Items queued since the last Run, including those added by the callbacks above,
-            // become the batch for the next Run.
             loopItems.Clear();
-            while (waitQueue.Count > 0)
-            {
-                loopItems.Add(waitQueue.Dequeue());
-            }
         }
 
         public void Clear()

@@ -28,10 +28,8 @@ namespace Undying.Tests
 
         public GameTimeTests()
         {
-            // Runs what earlier tests left queued, so each test starts with both runners empty.
+            // Drops what earlier tests left queued, so each test starts with both runners empty.
             GameTimeLoopHelper.Reload();
-            GameTimeLoopHelper.UpdateTicks(0);
-            GameTimeLoopHelper.UpdateTicks(0);
         }
 
         static async Task<uint> WaitTicks() => await GameTask.GameTimeTicks();
@@ -42,11 +40,10 @@ namespace Undying.Tests
         public async Task TicksWaitResumesWithTheTicksOfTheUpdateThatRunsIt()
         {
             var wait = WaitTicks();
-            GameTimeLoopHelper.UpdateTicks(3);
             Assert.False(wait.IsCompleted);
-            GameTimeLoopHelper.UpdateTicks(5);
+            GameTimeLoopHelper.UpdateTicks(3);
             Assert.True(wait.IsCompleted);
-            Assert.Equal(5u, await wait);
+            Assert.Equal(3u, await wait);
         }
 
         [Fact]
@@ -60,8 +57,6 @@ namespace Undying.Tests
             }
             var wait = Wait();
             GameTimeLoopHelper.UpdateTicks(60);
-            GameTimeLoopHelper.UpdateTicks(60);
-            GameTimeLoopHelper.UpdateSixtyTicks();
             Assert.False(resumed);
             GameTimeLoopHelper.UpdateSixtyTicks();
             Assert.True(resumed);
@@ -97,19 +92,17 @@ namespace Undying.Tests
         }
 
         [Fact]
-        public void ReloadDropsOnlyTheSixtyTickWaiters()
+        public void ReloadDropsQueuedWaiters()
         {
             var ticksItem = new Item();
             var sixtyItem = new Item();
             GameTimeLoopHelper.AddAction(GameTimeLoopTiming.SixtyTicks, sixtyItem);
-            GameTimeLoopHelper.UpdateSixtyTicks();
             GameTimeLoopHelper.AddAction(GameTimeLoopTiming.Ticks, ticksItem);
-            GameTimeLoopHelper.UpdateTicks(2);
             GameTimeLoopHelper.Reload();
             GameTimeLoopHelper.UpdateSixtyTicks();
             GameTimeLoopHelper.UpdateTicks(4);
             Assert.Empty(sixtyItem.Calls);
-            Assert.Equal(new[] { 4u }, ticksItem.Calls);
+            Assert.Empty(ticksItem.Calls);
         }
 
         [Fact]
@@ -117,7 +110,6 @@ namespace Undying.Tests
         {
             var wait = GameTask.GameTimeTicks();
             var pooled = PoolSize("GameTimeTicksPromise");
-            GameTimeLoopHelper.UpdateTicks(1);
             GameTimeLoopHelper.UpdateTicks(9);
             Assert.Equal(pooled, PoolSize("GameTimeTicksPromise"));
             Assert.True(wait.GetAwaiter().IsCompleted);
@@ -127,29 +119,25 @@ namespace Undying.Tests
             var next = GameTask.GameTimeTicks();
             Assert.Equal(pooled, PoolSize("GameTimeTicksPromise"));
             Assert.Throws<InvalidOperationException>(() => wait.GetAwaiter().IsCompleted);
-            GameTimeLoopHelper.UpdateTicks(1);
             GameTimeLoopHelper.UpdateTicks(2);
             Assert.True(next.GetAwaiter().IsCompleted);
             Assert.Equal(2u, await next);
         }
 
         [Fact]
-        public void RunnerRunsEachQueuedItemOnceOnTheRunAfterItIsTakenIn()
+        public void RunnerRunsEachQueuedItemOnceOnTheNextRun()
         {
             var runner = new GameTimeLoopRunner();
             var item = new Item();
             runner.AddAction(item);
             runner.Run(1);
-            Assert.Empty(item.Calls);
             runner.Run(2);
-            runner.Run(3);
-            Assert.Equal(new[] { 2u }, item.Calls);
+            Assert.Equal(new[] { 1u }, item.Calls);
 
             runner.AddAction(item);
-            runner.Run(4);
             runner.Clear();
-            runner.Run(5);
-            Assert.Equal(new[] { 2u }, item.Calls);
+            runner.Run(3);
+            Assert.Equal(new[] { 1u }, item.Calls);
         }
 
         [Fact]
@@ -161,11 +149,10 @@ namespace Undying.Tests
             runner.AddAction(null);
             runner.AddAction(first);
             runner.Run(1);
-            runner.Run(2);
-            Assert.Equal(new[] { 2u }, first.Calls);
+            Assert.Equal(new[] { 1u }, first.Calls);
             Assert.Empty(later.Calls);
-            runner.Run(3);
-            Assert.Equal(new[] { 3u }, later.Calls);
+            runner.Run(2);
+            Assert.Equal(new[] { 2u }, later.Calls);
         }
     }
 }
