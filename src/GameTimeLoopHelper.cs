@@ -11,7 +11,7 @@ namespace Undying
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         public static void Reload()
         {
-            _sixTyTicksRunner.Clear();
+            _sixtyTicksRunner.Clear();
             _ticksRunner.Clear();
         }
 
@@ -24,7 +24,7 @@ namespace Undying
                     _ticksRunner.AddAction(action);
                     break;
                 case GameTimeLoopTiming.SixtyTicks:
-                    _sixTyTicksRunner.AddAction(action);
+                    _sixtyTicksRunner.AddAction(action);
                     break;
             }
         }
@@ -37,10 +37,10 @@ namespace Undying
         public static void UpdateSixtyTicks()
         {
             // A sixty-tick step always reports 60 ticks to its items.
-            _sixTyTicksRunner.Run(60);
+            _sixtyTicksRunner.Run(60);
         }
         
-        private static readonly GameTimeLoopRunner _sixTyTicksRunner = new GameTimeLoopRunner();
+        private static readonly GameTimeLoopRunner _sixtyTicksRunner = new GameTimeLoopRunner();
         private static readonly GameTimeLoopRunner _ticksRunner = new GameTimeLoopRunner();
     }
 }
