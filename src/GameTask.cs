@@ -103,7 +103,7 @@ namespace Undying
             {
                 core.Reset();
                 // Drops the token so the pooled instance keeps no registration or source alive.
-                cancellationToken = default!;
+                cancellationToken = default;
                 return pool.TryPush(this);
             }
             
@@ -217,7 +217,7 @@ namespace Undying
             private bool TryReturn()
             {
                 core.Reset();
-                cancellationToken = default!;
+                cancellationToken = default;
                 return pool.TryPush(this);
             }
             
